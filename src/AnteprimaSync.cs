@@ -260,7 +260,7 @@ internal sealed class AnteprimaSync : Form
     private static string Normfnz(string v) => Pulisci(v);
 
     /// <summary>Abbinamento delle righe tra le due colonne (LCS), una coppia per riga orizzontale.</summary>
-    private static List<(string? daPc, string? daMem)> AllineafnzLcs(List<string> pc, List<string> mem)
+    internal static List<(string? daPc, string? daMem)> AllineafnzLcs(List<string> pc, List<string> mem)
     {
         int n = pc.Count, m = mem.Count;
         var tab = new int[n + 1, m + 1];

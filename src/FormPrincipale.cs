@@ -53,7 +53,9 @@ sealed class FormPrincipale : Form
     private void CostruisciInterfacciafnz()
     {
         /* Intestazione */
-        var header = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = Colori.Titlebar };
+        // The top panels take the form's width before their right-anchored children are added,
+        // since net48 fixes each anchor distance against the parent's size at that moment.
+        var header = new Panel { Dock = DockStyle.Top, Width = ClientSize.Width, Height = 84, BackColor = Colori.Titlebar };
         var logo = new PictureBox
         {
             Left = 12,
@@ -181,7 +183,7 @@ sealed class FormPrincipale : Form
         btnZeroMemory.Left = btnZeroPc.Right + zeroPad;
 
         /* Barra cerca */
-        var srchPanel = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Colori.Sfondoprincipale };
+        var srchPanel = new Panel { Dock = DockStyle.Top, Width = ClientSize.Width, Height = 34, BackColor = Colori.Sfondoprincipale };
         txtCerca.SetBounds(12, 5, 320, 24);
         txtCerca.BackColor = Colori.Sfondoinput;
         txtCerca.ForeColor = Colori.Testoinput;
