@@ -24,6 +24,9 @@ internal sealed class ClientMemory : IDisposable
         // own try, never the constructor.
         radice = "http://" + (ipPorta ?? "").Trim().TrimEnd('/') + "/api/";
         http.DefaultRequestHeaders.TryAddWithoutValidation(HeaderPassword, password ?? "");
+        // One connection per request: a connection left idle while the preview is open may be
+        // closed by Memory, and a POST sent on it would fail.
+        http.DefaultRequestHeaders.ConnectionClose = true;
     }
 
     public async Task<bool> ConnessofnzAsync()
