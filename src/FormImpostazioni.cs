@@ -120,18 +120,7 @@ internal sealed class FormImpostazioni : Form
 
     private Button Bottonefnz(string testo, int left, int top, int width, Color sfondo, Color colore)
     {
-        var b = new Button
-        {
-            Text = testo,
-            Left = left,
-            Top = top,
-            Width = width,
-            Height = 30,
-            FlatStyle = FlatStyle.Flat,
-            BackColor = sfondo,
-            ForeColor = colore
-        };
-        b.FlatAppearance.BorderSize = 0;
+        Button b = Messaggio.CreabottonefnzScuro(testo, left, top, width, sfondo, colore);
         Controls.Add(b);
         return b;
     }

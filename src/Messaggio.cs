@@ -187,7 +187,7 @@ internal static class Messaggio
         }
     }
 
-    private static Button CreabottonefnzScuro(
+    internal static Button CreabottonefnzScuro(
         string testo, int left, int top, int width,
         Color sfondo, Color testocolore) => new()
     {
