@@ -27,6 +27,8 @@ public class AvvioTests
         Assert.Equal("2 / 2", Ambiente.Riga(f, "Alfa").SubItems[2].Text);
         Assert.Equal("Progetti: 2", Ambiente.Trova<Label>(f, "Progetti:").Text);
         Assert.Contains("v1.000", Ambiente.Trova<Label>(f, "Analyst").Text);
+        Assert.All(new Control[] { Ambiente.Trova<Button>(f, "?"), Ambiente.Trova<Label>(f, "Progetti:") },
+            c => Assert.InRange(c.Right, 0, c.Parent.ClientSize.Width));
         f.Close();
     }
 
