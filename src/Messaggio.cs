@@ -54,6 +54,9 @@ internal static class Messaggio
             ForeColor = Colori.Testolabel
         };
         finestra.Controls.Add(corpo);
+        // Under Mono AutoSize keeps one line's height, so the wrapped text's height is the minimum
+        // (on Windows AutoSize gives that height already).
+        corpo.MinimumSize = new Size(0, corpo.GetPreferredSize(corpo.MaximumSize).Height);
 
         // The window height follows the label after AutoSize has measured the wrapped text,
         // leaving 60 pixels for the buttons.

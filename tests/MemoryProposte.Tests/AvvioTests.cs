@@ -109,11 +109,19 @@ public class AvvioTests
     public void AiutoEdEsci()
     {
         Ambiente.Config(Ambiente.Nuovo());
-        using var dialoghi = new Dialoghi();
+        int altezza = 0, necessaria = -1;
+        using var dialoghi = new Dialoghi(d =>
+        {
+            Label corpo = Ambiente.Tutti(d).OfType<Label>().Single();
+            altezza = corpo.Height;
+            necessaria = TextRenderer.MeasureText(corpo.Text, corpo.Font, new Size(corpo.Width, 0), TextFormatFlags.WordBreak).Height;
+            d.Close();
+        });
         using FormPrincipale f = Ambiente.Apri();
         Ambiente.Clicca(f, "?");
-        Ambiente.Attendi(() => dialoghi.Visti.Count == 1);
+        Ambiente.Attendi(() => dialoghi.Visti.Count == 1 && necessaria >= 0);
         Assert.StartsWith("Aiuto: Companion", dialoghi.Visti[0]);
+        Assert.True(altezza >= necessaria, $"corpo alto {altezza}, il testo ne chiede {necessaria}");
         Ambiente.Clicca(f, "Esci");
         Assert.False(f.Visible);
     }
