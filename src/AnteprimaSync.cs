@@ -11,6 +11,9 @@ internal sealed class AnteprimaSync : Form
     private readonly Button btnConferma = new();
     private FlowLayoutPanel area = new();
     private readonly Font fontMono = new Font("Consolas", 9f);
+    private readonly Font fontNomeProgetto = new Font("Segoe UI", 10f, FontStyle.Bold);
+    private readonly Font fontIntestazione = new Font("Segoe UI", 9f, FontStyle.Bold);
+    private readonly Font fontInterruttore = new Font("Segoe UI", 7.5f, FontStyle.Bold);
     private readonly List<(Control riga, int riserva)> righeIntere = new();
     private readonly List<(Button btnpc, Button btnmem)> righeConflitto = new();
     private readonly List<(Control sinistra, Control destra)> righeDoppie = new();
@@ -138,10 +141,13 @@ internal sealed class AnteprimaSync : Form
     private void RicostruisciAreafnz()
     {
         // The row lists are cleared together with the controls, so that resizing never touches
-        // controls that have been discarded. Layout is suspended while the rebuild runs so the
-        // panel does not recompute after every single add.
+        // controls that have been discarded; the discarded controls are disposed, so each rebuild
+        // frees their window handles. Layout is suspended while the rebuild runs so the panel does
+        // not recompute after every single add.
         area.SuspendLayout();
+        var scartati = area.Controls.Cast<Control>().ToList();
         area.Controls.Clear();
+        scartati.ForEach(c => c.Dispose());
         righeIntere.Clear();
         righeConflitto.Clear();
         righeDoppie.Clear();
@@ -159,7 +165,7 @@ internal sealed class AnteprimaSync : Form
         var box = new Panel { BackColor = Colori.Areascura, Margin = new Padding(0, 0, 0, 10), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
         var interno = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(8) };
         var titolo = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0, 0, 0, 4) };
-        var lblnome = new Label { Text = p.Nome + (p.NuovoInMemory ? "  (nuovo su Memory)" : "") + (p.SoloInMemory ? "  (solo su Memory)" : ""), ForeColor = Colori.Accentoinfo, Font = new Font("Segoe UI", 10f, FontStyle.Bold), AutoSize = true, Margin = new Padding(0, 2, 12, 0) };
+        var lblnome = new Label { Text = p.Nome + (p.NuovoInMemory ? "  (nuovo su Memory)" : "") + (p.SoloInMemory ? "  (solo su Memory)" : ""), ForeColor = Colori.Accentoinfo, Font = fontNomeProgetto, AutoSize = true, Margin = new Padding(0, 2, 12, 0) };
         var chksalta = new CheckBox { Text = "Salta questo progetto", ForeColor = Colori.Testolabel, AutoSize = true, Checked = p.Salta, Margin = new Padding(0, 2, 0, 0) };
         // Skipping only disables the inner content and keeps the choices already made. The summary
         // is then refreshed, because the counts of open doubts and of projects to sync can change.
@@ -332,7 +338,7 @@ internal sealed class AnteprimaSync : Form
             AutoSize = false,
             AutoEllipsis = true,
             Dock = DockStyle.Fill,
-            Font = intestazione ? new Font("Segoe UI", 9f, FontStyle.Bold) : fontMono,
+            Font = intestazione ? fontIntestazione : fontMono,
             TextAlign = intestazione ? ContentAlignment.MiddleCenter : ContentAlignment.MiddleLeft
         };
         // When no full text is passed, the cell gets no popup, so headers are never clickable.
@@ -367,7 +373,7 @@ internal sealed class AnteprimaSync : Form
         }
         var interruttore = new Button { Dock = DockStyle.Left, Width = 62 };
         interruttore.FlatStyle = FlatStyle.Flat;
-        interruttore.Font = new Font("Segoe UI", 7.5f, FontStyle.Bold);
+        interruttore.Font = fontInterruttore;
         interruttore.ForeColor = Color.White;
         interruttore.FlatAppearance.BorderSize = 0;
         void aggiornafnz() { interruttore.Text = vd.Tieni ? "TIENI" : "TOGLI"; interruttore.BackColor = vd.Tieni ? Colori.Ok : Colori.Errore; lbl.ForeColor = vd.Tieni ? Colori.Nota : Colori.Errore; }

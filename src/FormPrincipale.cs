@@ -527,9 +527,11 @@ sealed class FormPrincipale : Form
 
                 // Entries placed in the fixed "Tutti / Generale" container on Memory are copied
                 // into every non-excluded proposte.txt and then the container is removed from
-                // Memory. These are one-way broadcasts, not synced lists.
+                // Memory, unless a file could not be written: then it stays there for the next
+                // sync. These are one-way broadcasts, not synced lists.
                 if (dp.TipoSpeciale == "tutti")
                 {
+                    int fallitiPrima = falliti;
                     /* Le voci di "Tutti / Generale" vanno su TUTTI i proposte.txt catalogati */
                     foreach (var p in progetti.Where(p => !p.Escluso))
                     {
@@ -547,8 +549,11 @@ sealed class FormPrincipale : Form
                             }
                         if (mod && !SincronizzaProposte.ScriviVociSicurofnz(p.Percorso, fin)) falliti++;
                     }
-                    totaleTolteMemory += dp.VociSpeciali.Count;
-                    await client.RimuoviProgettofnzAsync(dp.Nome);
+                    if (falliti == fallitiPrima)
+                    {
+                        totaleTolteMemory += dp.VociSpeciali.Count;
+                        await client.RimuoviProgettofnzAsync(dp.Nome);
+                    }
                     sincronizzati++;
                     continue;
                 }

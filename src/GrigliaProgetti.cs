@@ -40,6 +40,7 @@ internal sealed class GrigliaProgetti : UserControl, IMessageFilter
     };
 
     private int ultimoRighe = -1;
+    private readonly Font fontIntestazione = new Font("Segoe UI", 8.5f, FontStyle.Bold);
 
     public GrigliaProgetti()
     {
@@ -173,9 +174,9 @@ internal sealed class GrigliaProgetti : UserControl, IMessageFilter
     // selezione.
     private VoceGriglia? TrovaSelezionatofnz()
     {
-        // Blocks are searched in layout order, so when several lists have a selection the earliest
-        // block wins.
-        foreach (var lv in blocchi)
+        // Each block keeps its own selection, so the list the context menu was opened on is searched
+        // alone; otherwise blocks are searched in layout order and the earliest wins.
+        foreach (var lv in menu.SourceControl is ListView sorgente ? new List<ListView> { sorgente } : blocchi)
         {
             if (lv.SelectedItems.Count > 0 && lv.SelectedItems[0].Tag is VoceGriglia v)
                 return v;
@@ -210,12 +211,15 @@ internal sealed class GrigliaProgetti : UserControl, IMessageFilter
     {
         // The last measured row count is preferred; the fallback of 10 applies only if no usable
         // count exists.
-        int righeMax = ultimoRighe > 0 ? ultimoRighe : Math.Max(1, CalcolaRighefnz());
+        int righeMax = ultimoRighe > 0 ? ultimoRighe : CalcolaRighefnz();
         if (righeMax < 1) righeMax = 10;
 
         // Sospende il layout della griglia per tutta la costruzione.
         griglia.SuspendLayout();
+        // The old blocks are disposed, so each rebuild frees their window handles.
+        var scartati = griglia.Controls.Cast<Control>().ToList();
         griglia.Controls.Clear();
+        scartati.ForEach(c => c.Dispose());
         griglia.RowStyles.Clear();
         griglia.RowCount = 0;
         blocchi.Clear();
@@ -385,7 +389,7 @@ internal sealed class GrigliaProgetti : UserControl, IMessageFilter
             BackColor = Color.Transparent
         };
         l.ForeColor = attivo ? Colori.Accentoinfo : Colori.Testolabel;
-        l.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+        l.Font = fontIntestazione;
         l.TextAlign = allineamento;
         l.Click += (_, _) => CambiaOrdinefnz(colonna);
         return l;

@@ -32,11 +32,12 @@ internal static class ScansioneProgetti
         // must be written exactly as the scan produces them.
         HashSet<string> escluse = new(cfg.CartelleEscluse, StringComparer.OrdinalIgnoreCase);
         HashSet<string> multipro = new(cfg.CartelleMultiprogetto, StringComparer.OrdinalIgnoreCase);
+        HashSet<string> rimandi = new(StringComparer.OrdinalIgnoreCase);
 
         // The root itself is never a project; only its subfolders are visited.
         foreach (string sotto in SottocartellefnzSicure(cfg.CartellaPrincipale))
         {
-            VisitafnzRicorsiva(sotto, cfg, escluse, multipro, risultato);
+            VisitafnzRicorsiva(sotto, cfg, escluse, multipro, rimandi, risultato);
         }
 
         return risultato;
@@ -63,7 +64,7 @@ internal static class ScansioneProgetti
     }
 
     private static void VisitafnzRicorsiva(string cartella, Configurazione cfg,
-        HashSet<string> escluse, HashSet<string> multipro, List<ProgettoLocale> risultato)
+        HashSet<string> escluse, HashSet<string> multipro, HashSet<string> rimandi, List<ProgettoLocale> risultato)
     {
         // An excluded folder also hides everything below it.
         if (escluse.Contains(cartella))
@@ -83,16 +84,22 @@ internal static class ScansioneProgetti
         if (haAppJson)
         {
             // A valid redirect replaces this folder entirely: it is not listed and its other
-            // subfolders are not scanned. A redirect that points back to an ancestor recurses with
-            // no limit.
+            // subfolders are not scanned. A redirect to this folder or one above it, or to a folder
+            // whose redirect is already being followed, would never end, so it is not followed.
             string? rimando = RimandoafnzLetto(cartella);
             if (!string.IsNullOrWhiteSpace(rimando))
             {
                 string punta = Path.Combine(cartella, rimando!);
                 if (Directory.Exists(punta))
                 {
-                    VisitafnzRicorsiva(punta, cfg, escluse, multipro, risultato);
-                    return;
+                    string puntaCompleta = Path.GetFullPath(punta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    string qui = Path.GetFullPath(cartella).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    if (!qui.StartsWith(puntaCompleta, StringComparison.OrdinalIgnoreCase) && rimandi.Add(puntaCompleta))
+                    {
+                        VisitafnzRicorsiva(punta, cfg, escluse, multipro, rimandi, risultato);
+                        rimandi.Remove(puntaCompleta);
+                        return;
+                    }
                 }
             }
         }
@@ -147,7 +154,7 @@ internal static class ScansioneProgetti
         // Unmarked folders are walked recursively until a marker file is found.
         foreach (string sotto in SottocartellefnzSicure(cartella))
         {
-            VisitafnzRicorsiva(sotto, cfg, escluse, multipro, risultato);
+            VisitafnzRicorsiva(sotto, cfg, escluse, multipro, rimandi, risultato);
         }
     }
 

@@ -132,7 +132,8 @@ internal static class SincronizzaProposte
     /// </summary>
     public static bool ScriviVociSicurofnz(string percorsoProgetto, List<string> voci)
     {
-        // The backup is taken before writing so a failed check can restore the previous content.
+        // The backup is taken before writing so a failed check can restore the previous content;
+        // a file that cannot be read is not written at all.
         string percorso = PercorsoFile(percorsoProgetto);
         string? backup = null;
         try
@@ -144,6 +145,7 @@ internal static class SincronizzaProposte
         }
         catch
         {
+            return false;
         }
 
         try

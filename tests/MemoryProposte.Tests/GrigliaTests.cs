@@ -15,12 +15,15 @@ public class GrigliaTests
         string rimando = Ambiente.Progetto(radice, "Rimando");
         File.WriteAllText(Path.Combine(rimando, "app.json"), "{\"rimandaa\":\"vero\"}");
         Ambiente.Progetto(radice, Path.Combine("Rimando", "vero"), "1) dal rimando");
+        // Redirects back to the folder itself, to the folder above, and round between two folders.
+        foreach (var (nome, verso) in new[] { ("Stesso", "."), ("Ciclo", ".."), ("Su", "../Giu"), ("Giu", "../Su") })
+            File.WriteAllText(Path.Combine(Ambiente.Progetto(radice, nome), "app.json"), "{\"rimandaa\":\"" + verso + "\"}");
         string escluso = Ambiente.Progetto(radice, "Escluso", "1) no");
         Configurazione cfg = Ambiente.Config(radice);
         cfg.CartelleEscluse.Add(escluso);
 
         List<ProgettoLocale> trovati = ScansioneProgetti.Esegui(cfg);
-        Assert.Equal(new[] { "Alfa", "Nome Beta", "vero" }, trovati.Select(p => p.Nome).OrderBy(n => n).ToArray());
+        Assert.Equal(new[] { "Alfa", "Ciclo", "Giu", "Nome Beta", "Stesso", "Su", "vero" }, trovati.Select(p => p.Nome).OrderBy(n => n).ToArray());
         Assert.Equal(Path.Combine(radice, "progetti", "Clienti", "Alfa"), trovati.Single(p => p.Nome == "Alfa").Percorso);
 
         cfg.ModalitaRiconoscimento = "cartella";
@@ -50,7 +53,9 @@ public class GrigliaTests
         Ambiente.Config(radice);
         using FormPrincipale f = Ambiente.Apri();
         Assert.Equal(new[] { "Tutti / Generale  (fissa)", "Beta", "Gamma", "Alfa" }, Ambiente.Righe(f));
+        ListView vecchia = Ambiente.Tutti(f).OfType<ListView>().First();
         Ambiente.Clicca(f, "Progetto");
+        Assert.True(vecchia.IsDisposed);
         Assert.Equal(new[] { "Tutti / Generale  (fissa)", "Alfa", "Beta", "Gamma" }, Ambiente.Righe(f));
         Ambiente.Clicca(f, "Progetto");
         Assert.Equal(new[] { "Tutti / Generale  (fissa)", "Gamma", "Beta", "Alfa" }, Ambiente.Righe(f));
@@ -86,6 +91,20 @@ public class GrigliaTests
         Assert.Equal(new[] { "Tutti / Generale  (fissa)", "Gamma" }, Ambiente.Righe(f));
         Assert.StartsWith("Escludi selezionati: 1 progetto/i esclusi", dialoghi.Visti[1]);
         Assert.Equal(2, Configurazione.Carica().CartelleEscluse.Count);
+
+        // Each block keeps its own selection: the menu acts on the block it was opened on.
+        for (int n = 0; n < 12; n++) Ambiente.Progetto(radice, "Z" + n, "1) z");
+        Ambiente.Clicca(f, "Aggiorna elenco");
+        ListViewItem primo = Ambiente.Riga(f, "Z9"), gamma = Ambiente.Riga(f, "Gamma");
+        Assert.NotSame(primo.ListView, gamma.ListView);
+        primo.Selected = true;
+        gamma.Selected = true;
+        // The right-click: WM_CONTEXTMENU opens the list's menu on that list.
+        typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(gamma.ListView, new object[] { Message.Create(gamma.ListView.Handle, 0x7B, IntPtr.Zero, IntPtr.Zero) });
+        gamma.ListView.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Escludi cartella").PerformClick();
+        Assert.DoesNotContain("Gamma", Ambiente.Righe(f));
+        Assert.Contains("Z9", Ambiente.Righe(f));
         f.Close();
     }
 

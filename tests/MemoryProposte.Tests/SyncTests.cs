@@ -112,7 +112,9 @@ public class SyncTests
         anteprima.Show();
         Button conferma = Ambiente.Trova<Button>(anteprima, "Conferma e sincronizza");
         Assert.False(conferma.Enabled);
-        Ambiente.Clicca(anteprima, "Tieni PC:");
+        Button tieniPc = Ambiente.Trova<Button>(anteprima, "Tieni PC:");
+        tieniPc.PerformClick();
+        Assert.True(tieniPc.IsDisposed);
         Assert.True(conferma.Enabled);
         Assert.Equal(1, diff.Progetti[0].Voci[0].Scelta);
     }
@@ -129,7 +131,7 @@ public class SyncTests
         using var memory = Ambiente.Memory(radice, "{\"progetti\":[" +
             "{\"nome\":\"Tutti / Generale\",\"voci\":[\"1) per tutti\"]}," +
             "{\"nome\":\"Alfa\",\"voci\":[\"1) uno\",\"2) due\",\"3) tre cambiato su Memory\",\"5) nuova da Memory\"]}]}");
-        using var dialoghi = new Dialoghi(Dialoghi.Clic("Tieni Memory:", "Conferma e sincronizza"));
+        using var dialoghi = new Dialoghi(Dialoghi.Clic("Tieni Memory:", "Conferma e sincronizza"), x => x.Close(), Dialoghi.Clic("Conferma e sincronizza"));
         using FormPrincipale f = Ambiente.Apri();
         Ambiente.Clicca(f, "Sincronizza");
         Ambiente.Attendi(() => dialoghi.Visti.Count == 2);
@@ -146,6 +148,15 @@ public class SyncTests
         Assert.NotEqual("", record.Timestamp);
         Assert.Equal(finaliAlfa, Configurazione.Carica().BaseVoci["alfa"]);
         Assert.Equal("", BackupProposte.DataSyncInterrottaFnz());
+
+        // An entry of two paragraphs can't be written as one entry, so no file takes it and the container keeps it.
+        record.Progetti.Add(new ProgettoAppunti { Nome = "Tutti / Generale", Voci = { "1) primo\n\nsecondo" } });
+        File.WriteAllText(Path.Combine(radice, "memory.json"), System.Text.Json.JsonSerializer.Serialize(record));
+        Ambiente.Clicca(f, "Sincronizza");
+        Ambiente.Attendi(() => dialoghi.Visti.Count == 4);
+        Assert.EndsWith("Scritture non riuscite (originale ripristinato): 2", dialoghi.Visti[3]);
+        Assert.Equal(new[] { "1) primo\n\nsecondo" }, Ambiente.LeggiMemory(radice).Progetti.Single(p => p.Nome == "Tutti / Generale").Voci);
+        Assert.Equal(new[] { "1) beta", "2) per tutti" }, SincronizzaProposte.LeggiVoci(beta));
         f.Close();
     }
 
